@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Media;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -48,14 +49,15 @@ public class JobTests
         File.Delete("rainbell.raw");
         Color corner = Color.Empty;
         Stopwatch watch = Stopwatch.StartNew();
-        Run(new string[0], 3000, piece => corner = Field<Bitmap>(piece, "frame").GetPixel(0, 0));
+        Piece played = Run(new string[0], 3000, piece => corner = Field<Bitmap>(piece, "frame").GetPixel(0, 0));
         Assert.InRange(watch.Elapsed.TotalSeconds, Score.Length, Score.Length + 6);
         // Only OnPaint renders in this mode, and Render clears the frame to the background.
         Assert.Equal(Color.FromArgb(10, 18, 28).ToArgb(), corner.ToArgb());
-        // Mono's player closes its ALSA device only when finalized, and the stand-in writes its
-        // last buffer then.
-        GC.Collect();
-        GC.WaitForPendingFinalizers();
+        // Mono's player leaves its ALSA device open after Dispose, until the device itself is
+        // finalized at some later collection, and the stand-in writes its last buffer only then.
+        // Closing the device as its finalizer would makes that happen now.
+        SoundPlayer player = Field<SoundPlayer>(played, "player");
+        ((IDisposable)typeof(SoundPlayer).GetField("adev", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player)).Dispose();
         using (MemoryStream wav = Score.Compose())
         {
             Assert.True(wav.ToArray().Skip(44).SequenceEqual(File.ReadAllBytes("rainbell.raw")));
