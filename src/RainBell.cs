@@ -46,8 +46,8 @@ internal static class Score
     {
         // 64 s × 24000 = 1,536,000 frames per channel.
         int n = (int)(Length * Rate);
-        float[] dry = new float[n];
-        float[] wet = new float[n];
+        float[] left = new float[n];
+        float[] right = new float[n];
         // The fixed seed makes the raindrop pattern identical on every run, so proof output
         // repeats.
         Random r = new Random(0x43);
@@ -72,8 +72,8 @@ internal static class Score
                 for (int i = 0; i < (int)(8 * Rate) && i + start < n; i++)
                 {
                     double v = level * Math.Sin(phase) * Math.Min(1, i / 150.0);
-                    dry[start + i] += (float)(v * (1 - pan));
-                    wet[start + i] += (float)(v * pan);
+                    left[start + i] += (float)(v * (1 - pan));
+                    right[start + i] += (float)(v * pan);
                     phase += step;
                     level *= decay;
                 }
@@ -94,8 +94,8 @@ internal static class Score
             {
                 double u = i / (double)Rate;
                 double drop = amp * Math.Exp(-34.0 * u) * Math.Min(1, i / 30.0) * Math.Sin(2 * Math.PI * (frequency * u + 5.0 * (1 - Math.Exp(-55.0 * u))));
-                dry[start + i] += (float)(drop * pan);
-                wet[start + i] += (float)(drop * (1 - pan));
+                left[start + i] += (float)(drop * pan);
+                right[start + i] += (float)(drop * (1 - pan));
             }
         }
         // 44-byte header plus 4 bytes per frame, two 16-bit channels.
@@ -125,8 +125,8 @@ internal static class Score
             double drone = (0.021 * Math.Sin(461.2863325118965 * t + 0.15 * Math.Sin(t * 0.8)) + 0.012 * Math.Sin(691.1503837897545 * t)) * (0.5 + 0.5 * Ease(9, 32, t));
             // Left then right samples are interleaved, each scaled by 51000 before conversion to
             // short.
-            w.Write((short)(((dry[i] + drone) * gate) * 51000));
-            w.Write((short)(((wet[i] + drone) * gate) * 51000));
+            w.Write((short)(((left[i] + drone) * gate) * 51000));
+            w.Write((short)(((right[i] + drone) * gate) * 51000));
         }
         w.Flush();
         // Rewound so SoundPlayer reads the WAV from its header.
