@@ -144,7 +144,7 @@ internal sealed class Piece : Form
     private Bitmap frame = new Bitmap(W, H, PixelFormat.Format32bppPArgb);
     /// <summary>
     /// Three palettes of 32 pens: blue at 0–31, amber at 32–63, pale at 64–95. Callers index a pen
-    /// as palette offset plus I(level).
+    /// as palette offset plus Level(value).
     /// </summary>
     private Pen[] inks = new Pen[96];
     private Font display = new Font("Georgia", 32, FontStyle.Italic, GraphicsUnit.Pixel);
@@ -227,7 +227,7 @@ internal sealed class Piece : Form
     /// <summary>
     /// Maps 0..1 to a pen level from 0 to 31 with clamping; for example, 0.5 gives 15.
     /// </summary>
-    private static int I(double v) { return Math.Max(0, Math.Min(31, (int)(v * 31))); }
+    private static int Level(double v) { return Math.Max(0, Math.Min(31, (int)(v * 31))); }
 
     private void Caption(Graphics g, string title, string subtitle, double op)
     {
@@ -259,7 +259,7 @@ internal sealed class Piece : Form
                 // Each streak has a fixed x; y falls with time, faster for larger x, and wraps.
                 double x = Frac(i * 0.6180339887), y = Frac(i * 0.75487766 + t * (0.07 + 0.08 * x));
                 float sx = (float)(x * W), sy = (float)(y * H);
-                g.DrawLine(inks[I(0.1 + 0.3 * Frac(i * 0.137))], sx, sy, sx - 1, sy + (float)(2 + 7 * x));
+                g.DrawLine(inks[Level(0.1 + 0.3 * Frac(i * 0.137))], sx, sy, sx - 1, sy + (float)(2 + 7 * x));
             }
             foreach (double c in Score.Bells)
             {
@@ -268,7 +268,7 @@ internal sealed class Piece : Form
                 // 0.18 of its width and fading out in amber.
                 if (age < 0 || age > 4) { continue; }
                 float rr = (float)(14 + age * 92), ry = rr * 0.18f;
-                g.DrawEllipse(inks[32 + I(0.67 * (1 - age / 4.0))], 556 - rr, 497 - ry, rr * 2, ry * 2);
+                g.DrawEllipse(inks[32 + Level(0.67 * (1 - age / 4.0))], 556 - rr, 497 - ry, rr * 2, ry * 2);
             }
             for (int ring = 0; ring < 60; ring++)
             {
@@ -277,7 +277,7 @@ internal sealed class Piece : Form
                 for (int i = 0; i < pts.Length; i++) { pts[i] = Point(i * 2 * Math.PI / (pts.Length - 1), v, t, a, shock); }
                 // Rings show only when a is above 0.69, and every 12th ring is amber. Opacity
                 // rises with a and toward the bell's rim.
-                if (a > 0.69) { g.DrawLines(inks[(ring % 12 == 0 ? 32 : 0) + I((a - 0.69) / 0.31 * (0.28 + 0.47 * v))], pts); }
+                if (a > 0.69) { g.DrawLines(inks[(ring % 12 == 0 ? 32 : 0) + Level((a - 0.69) / 0.31 * (0.28 + 0.47 * v))], pts); }
             }
             for (int meridian = 0; meridian < 115; meridian++)
             {
@@ -290,7 +290,7 @@ internal sealed class Piece : Form
                 {
                     double v = i / 47.0;
                     PointF p = Point(phi, v, t, a, shock);
-                    int c = tone + I((0.22 + 0.67 * (0.5 + 0.5 * Sin(phi + 0.18 * t))) * (0.75 + 0.25 * v));
+                    int c = tone + Level((0.22 + 0.67 * (0.5 + 0.5 * Sin(phi + 0.18 * t))) * (0.75 + 0.25 * v));
                     // Above 0.91 the meridian is drawn joined; otherwise one point in three
                     // becomes a short streak that gets longer as a drops.
                     if (a > 0.91) { g.DrawLine(inks[c], p0, p); }
@@ -303,7 +303,7 @@ internal sealed class Piece : Form
             double clapper = Sin(t * 6) * shock;
             if (a > 0.70)
             {
-                Pen rose = inks[32 + I((a - 0.70) / 0.30 * 0.93)];
+                Pen rose = inks[32 + Level((a - 0.70) / 0.30 * 0.93)];
                 float cx = (float)(552 + 31 * clapper);
                 g.DrawLine(rose, 554, 314, cx, 446);
                 g.DrawEllipse(rose, cx - 7, 443, 14, 14);
