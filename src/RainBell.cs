@@ -249,9 +249,9 @@ internal sealed class Piece : Form
             // Assembly a is 0 until 6 s, 1 from 20 to 49 s, and 0 again by 60 s. shock sums a
             // decay from every past strike: 1 right at a strike, about 0.17 one second later.
             double a = Score.Ease(6, 20, t) * (1 - Score.Ease(49, 60, t)), shock = 0;
-            foreach (double b in Score.Bells)
+            foreach (double strike in Score.Bells)
             {
-                double age = t - b;
+                double age = t - strike;
                 if (age >= 0) { shock += Math.Exp(-age * 1.8); }
             }
             for (int i = 0; i < 230; i++)
@@ -261,9 +261,9 @@ internal sealed class Piece : Form
                 float sx = (float)(x * W), sy = (float)(y * H);
                 g.DrawLine(inks[Level(0.1 + 0.3 * Frac(i * 0.137))], sx, sy, sx - 1, sy + (float)(2 + 7 * x));
             }
-            foreach (double c in Score.Bells)
+            foreach (double strike in Score.Bells)
             {
-                double age = t - c;
+                double age = t - strike;
                 // A ripple lasts 4 s after each strike, widening 92 px per second, flattened to
                 // 0.18 of its width and fading out in amber.
                 if (age < 0 || age > 4) { continue; }
@@ -303,10 +303,10 @@ internal sealed class Piece : Form
             double clapper = Sin(t * 6) * shock;
             if (a > 0.70)
             {
-                Pen rose = inks[32 + Level((a - 0.70) / 0.30 * 0.93)];
+                Pen amber = inks[32 + Level((a - 0.70) / 0.30 * 0.93)];
                 float cx = (float)(552 + 31 * clapper);
-                g.DrawLine(rose, 554, 314, cx, 446);
-                g.DrawEllipse(rose, cx - 7, 443, 14, 14);
+                g.DrawLine(amber, 554, 314, cx, 446);
+                g.DrawEllipse(amber, cx - 7, 443, 14, 14);
             }
             Caption(g, "A Bell Made of Rain", "", Score.Ease(0.2, 2, t) * (1 - Score.Ease(5.8, 9, t)));
             // The closing caption fades in from 55 s; the piece closes at 64 s, so it never fully
