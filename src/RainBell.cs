@@ -69,7 +69,7 @@ internal static class Score
                 int start = (int)(Bells[b] * Rate);
                 // A partial lasts at most 8 s and stops at the buffer end; the min(1,i/150) term
                 // ramps the first 150 samples in so the onset does not click.
-                for (int i = 0; i < (int)(8 * Rate) && i + start < n; i++)
+                for (int i = 0; i < 8 * Rate && i + start < n; i++)
                 {
                     double v = level * Math.Sin(phase) * Math.Min(1, i / 150.0);
                     left[start + i] += (float)(v * (1 - pan));
@@ -125,8 +125,8 @@ internal static class Score
             double drone = (0.021 * Math.Sin(461.2863325118965 * t + 0.15 * Math.Sin(t * 0.8)) + 0.012 * Math.Sin(691.1503837897545 * t)) * (0.5 + 0.5 * Ease(9, 32, t));
             // Left then right samples are interleaved, each scaled by 51000 before conversion to
             // short.
-            w.Write((short)(((left[i] + drone) * gate) * 51000));
-            w.Write((short)(((right[i] + drone) * gate) * 51000));
+            w.Write((short)((left[i] + drone) * gate * 51000));
+            w.Write((short)((right[i] + drone) * gate * 51000));
         }
         w.Flush();
         // Rewound so SoundPlayer reads the WAV from its header.
