@@ -167,7 +167,7 @@ internal sealed class Piece : Form
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         WindowState = FormWindowState.Maximized;
-        for (int i = 0; i < 96; i++)
+        for (int i = 0; i < inks.Length; i++)
         {
             int q = i % 32;
             int[] color = i < 32 ? new int[] { 125, 202, 214 } : i < 64 ? new int[] { 245, 158, 84 } : new int[] { 216, 223, 211 };
@@ -244,7 +244,7 @@ internal sealed class Piece : Form
     {
         using (Graphics g = Graphics.FromImage(frame))
         {
-            g.Clear(Color.FromArgb(10, 18, 28));
+            g.Clear(BackColor);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             // Assembly a is 0 until 6 s, 1 from 20 to 49 s, and 0 again by 60 s. shock sums a
             // decay from every past strike: 1 right at a strike, about 0.17 one second later.
